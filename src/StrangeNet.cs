@@ -21,6 +21,7 @@ namespace StrangeModel
         internal const byte PortalClose = 4;
         internal const byte Levitate   = 5;
         internal const byte Teleported = 6;
+        internal static class Kind { internal const byte Daggers = StrangeNet.Daggers, Shield = StrangeNet.Shield, Portal = PortalPlace, ClosePortals = PortalClose, Levitate = StrangeNet.Levitate, Teleport = Teleported; }
 
         private static CustomMessagingManager registeredOn;
 
