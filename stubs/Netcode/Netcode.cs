@@ -1,5 +1,5 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and Unity.Collections' Allocator:
-// byte buffers, named messages over an in-process wire the host reads and feeds, and the
+// byte buffers, named messages on an in-process wire the host reads and feeds, and the
 // NetworkManager's connection state, started and stopped by the host.
 using System;
 using System.Collections.Generic;
@@ -84,7 +84,7 @@ namespace Unity.Netcode
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
 
         readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
-        // Host side: every message sent, in order (the host drains it), and an event for each.
+        // Host side: each message sent, in order (the host drains it), and an event per message.
         public readonly List<NamedMessage> Outbox = new List<NamedMessage>();
         public event Action<string, ulong, byte[]> Sent;
 
