@@ -22,10 +22,10 @@ public struct Vector3
     public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
-    public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+    public float magnitude => Mathf.Sqrt(x * x + y * y + z * z);
     public Vector3 normalized => Normalize(this);
 
-    public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
+    public static Vector3 Normalize(Vector3 v) => v.magnitude > 1e-5f ? v / v.magnitude : zero;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
@@ -35,12 +35,11 @@ public struct Vector3
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static float Angle(Vector3 from, Vector3 to) { float d = (float)Math.Sqrt((double)from.sqrMagnitude * to.sqrMagnitude); return d < 1e-15f ? 0f : Mathf.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * Mathf.Rad2Deg; }
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta) { Vector3 d = target - current; float m = d.magnitude; return m <= maxDelta || m == 0f ? target : current + d * (maxDelta / m); }
+    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDelta) { Vector3 d = target - current; float m = d.magnitude; return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta; }
     public static Vector3 Project(Vector3 v, Vector3 n) => n.sqrMagnitude < Mathf.Epsilon ? zero : n * (Dot(v, n) / n.sqrMagnitude);
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
 
-    // Turns the direction by at most maxRadiansDelta, moves the length by at most maxMagnitudeDelta.
+    // Turns by at most maxRadiansDelta; the length moves by at most maxMagnitudeDelta.
     public static Vector3 RotateTowards(Vector3 current, Vector3 target, float maxRadiansDelta, float maxMagnitudeDelta)
     {
         float lc = current.magnitude, lt = target.magnitude;
@@ -78,8 +77,8 @@ public struct Vector2
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
     public float sqrMagnitude => x * x + y * y;
-    public float magnitude => (float)Math.Sqrt(x * x + y * y);
-    public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+    public float magnitude => Mathf.Sqrt(x * x + y * y);
+    public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -105,13 +104,12 @@ public struct Quaternion
     public Quaternion normalized => Normalize(this);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-    public static Quaternion Normalize(Quaternion q) { float m = (float)Math.Sqrt(Dot(q, q)); return m < 1e-30f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
-
+    public static Quaternion Normalize(Quaternion q) { float m = Mathf.Sqrt(Dot(q, q)); return m < 1e-30f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m); }
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
-        double h = angle * Mathf.Deg2Rad * 0.5;
-        Vector3 n = axis.normalized * (float)Math.Sin(h);
-        return axis.sqrMagnitude == 0f ? identity : new Quaternion(n.x, n.y, n.z, (float)Math.Cos(h));
+        float h = angle * Mathf.Deg2Rad * 0.5f;
+        Vector3 n = axis.normalized * Mathf.Sin(h);
+        return axis.sqrMagnitude == 0f ? identity : new Quaternion(n.x, n.y, n.z, Mathf.Cos(h));
     }
 
     // Applies z, then x, then y (q = qY * qX * qZ).
@@ -122,9 +120,9 @@ public struct Quaternion
     {
         get
         {
-            // Near x = +-90 (gimbal lock) z is 0 and y takes the whole remaining turn.
+            // Gimbal lock near x = +-90: z = 0, y takes the rest.
             float sx = Mathf.Clamp(2f * (w * x - y * z), -1f, 1f);
-            bool free = Math.Abs(sx) < 0.99999f;
+            bool free = Math.Abs(sx) < 0.999999f;
             float ey = free ? Mathf.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y)) : Mathf.Atan2(2f * (w * y - x * z), 1f - 2f * (y * y + z * z));
             float ez = free ? Mathf.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z)) : 0f;
             return new Vector3(Wrap((float)Math.Asin(sx)), Wrap(ey), Wrap(ez));
@@ -132,17 +130,15 @@ public struct Quaternion
     }
 
     private static float Wrap(float rad) => (rad * Mathf.Rad2Deg % 360f + 360f) % 360f;
-
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n < 1e-30f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
     public static Quaternion LookRotation(Vector3 forward, Vector3 up)
     {
         Vector3 f = forward.normalized, r = Vector3.Cross(up, f);
         if (f.sqrMagnitude == 0f) return identity;
         Quaternion q = FromToRotation(Vector3.forward, f);
         if (r.sqrMagnitude < 1e-12f) return q;
-        // Twist about f so that the turned up lies in the plane of f and up.
+        // Twist about f so the turned up lies in the f/up plane.
         Vector3 u0 = q * Vector3.up, u = Vector3.Cross(f, r.normalized);
         return AngleAxis(Mathf.Atan2(Vector3.Dot(f, Vector3.Cross(u0, u)), Vector3.Dot(u0, u)) * Mathf.Rad2Deg, f) * q;
     }
@@ -156,8 +152,7 @@ public struct Quaternion
         return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
     }
 
-    public static float Angle(Quaternion a, Quaternion b) { float d = Math.Min(Math.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0f : (float)Math.Acos(d) * 2f * Mathf.Rad2Deg; }
-
+    public static float Angle(Quaternion a, Quaternion b) { float d = Math.Min(Math.Abs(Dot(a, b)), 1f); return d > 0.999999f ? 0f : Mathf.Acos(d) * 2f * Mathf.Rad2Deg; }
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
     {
         t = Mathf.Clamp01(t);
@@ -187,7 +182,7 @@ public struct Quaternion
     public override string ToString() => Mathf.Join("F5", x, y, z, w);
 }
 
-// Column-major like Unity: fields are mRowCol, stored column by column, index = row + col * 4.
+// Column-major like Unity: fields mRowCol, index = row + col * 4.
 public struct Matrix4x4
 {
     public float m00, m10, m20, m30;
@@ -221,7 +216,7 @@ public struct Matrix4x4
         };
     }
 
-    // Gauss-Jordan elimination with partial pivoting; a singular matrix gives zero.
+    // Gauss-Jordan with partial pivoting; a singular matrix gives zero.
     public Matrix4x4 inverse
     {
         get
@@ -278,7 +273,7 @@ public static class Mathf
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-    public static int RoundToInt(float f) => (int)Math.Round(f); // halves go to even, as in Unity
+    public static int RoundToInt(float f) => (int)Math.Round(f); // halves to even, as Unity
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -300,7 +295,7 @@ public static class Mathf
     private static float Fade(float t) => t * t * t * (t * (t * 6f - 15f) + 10f);
     private static float Grad(int h, float x, float y) => ((h & 1) == 0 ? x : -x) + ((h & 2) == 0 ? y : -y);
 
-    // 2D gradient noise (diagonal gradients, quintic fade) mapped to roughly 0..1.
+    // 2D gradient noise, mapped to roughly 0..1.
     public static float PerlinNoise(float x, float y)
     {
         float fx = (float)Math.Floor(x), fy = (float)Math.Floor(y);
