@@ -546,6 +546,10 @@ namespace StrangeModel
                 {
                     clip = LoadWav(path);
                 }
+                else
+                {
+                    Plugin.Log.LogWarning("Sound " + name + " is missing.");
+                }
             }
             catch (Exception ex)
             {

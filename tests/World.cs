@@ -77,6 +77,7 @@ namespace StrangeModel.Tests
         public static GameObject Find(string name) { return Engine.Objects.FirstOrDefault(g => g.name == name && g.activeInHierarchy); }
         public static int Live(string name) { return Engine.Objects.Count(g => g.name == name && g.activeInHierarchy); }
         public static GameNetcodeStuff.PlayerControllerB Player(int i) { return StartOfRound.Instance.allPlayerScripts[i]; }
+        public static T Static<T>(Type type, string field) { return (T)type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null); }
         public static T Private<T>(object o, string field) { return (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
     }
 }

@@ -108,7 +108,7 @@ public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
 
-    public bool Hit(int force, Vector3 hitDirection, GameNetcodeStuff.PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    public virtual bool Hit(int force, Vector3 hitDirection, GameNetcodeStuff.PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
         mainScript.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
         return true;
