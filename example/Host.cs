@@ -6,6 +6,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using ModelReplacement;
+using TooManyEmotes;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -17,13 +18,15 @@ namespace Example
     {
         const string Channel = "syrelor.strangemodel.fx";
 
-        /// <summary>Loads ModelReplacementAPI and the plug-in, then a scene and a round.</summary>
+        /// <summary>Loads ModelReplacementAPI and the plug-in, then a scene and a round with TooManyEmotes' table.</summary>
         public void Start(string pluginDll)
         {
             Chainloader.LoadPlugin(typeof(ModelReplacementAPI));
             Chainloader.LoadPlugins(pluginDll);
             SceneManager.LoadScene("SampleSceneRelay");
             Round.Start();
+            EmotesManager.allUnlockableEmotesDict["dream_stance"] = new UnlockableEmote("dream_stance", "Dream Stance");
+            EmoteControllerPlayer.emoteControllerLocal = new EmoteControllerPlayer();
         }
 
         public void Run(string line)
@@ -102,8 +105,9 @@ namespace Example
             net.Shutdown();
             if (w[1] == "host") net.StartHost(int.Parse(w[2]));
             else if (w[1] == "client") net.StartClient(1);
-            else return "offline";
+            else { Engine.Frame(); return "offline"; }
             net.CustomMessagingManager.Sent += (name, client, bytes) => Console.WriteLine("sent to " + client + ": " + Convert.ToHexString(bytes));
+            Engine.Frame();
             return (net.IsServer ? "host" : "client") + " with clients " + string.Join(",", net.ConnectedClientsIds);
         }
 

@@ -313,13 +313,13 @@ namespace StrangeModel
 
             // Each pool recharges while its spell is off and drains while it is held.
             if (!shieldHeld) shieldEnergy = Mathf.Min(Plugin.ShieldEnergy.Value, shieldEnergy + Time.deltaTime * Plugin.ShieldEnergy.Value / Mathf.Max(0.5f, Plugin.ShieldRecharge.Value));
-            else shieldEnergy -= Time.deltaTime;
+            else shieldEnergy = Mathf.Max(0f, shieldEnergy - Time.deltaTime);
             // Same rule as the shield: the pool refills from empty in max(0.5, recharge) seconds
             // and drains one unit per second held, so energy counts seconds. LevitateTime 8 with
             // LevitateRecharge 16 refills at 0.5 per second. The 0.5 floor keeps a zero recharge
             // setting from dividing by zero.
             if (!LocalLevitating) levitateEnergy = Mathf.Min(Plugin.LevitateTime.Value, levitateEnergy + Time.deltaTime * Plugin.LevitateTime.Value / Mathf.Max(0.5f, Plugin.LevitateRecharge.Value));
-            else levitateEnergy -= Time.deltaTime;
+            else levitateEnergy = Mathf.Max(0f, levitateEnergy - Time.deltaTime);
 
             if (shieldHeld && shieldEnergy <= 0f)
             {

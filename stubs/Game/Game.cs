@@ -45,7 +45,6 @@ namespace GameNetcodeStuff
             pos.y += fallValue * dt;
             if (grounded && pos.y <= floor.point.y) { pos.y = floor.point.y; fallValue = 0f; }
             else fallValue -= 9.81f * dt;
-            fallValueUncapped = fallValue;
             transform.position = pos;
         }
 

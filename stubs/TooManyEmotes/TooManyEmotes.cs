@@ -51,7 +51,7 @@ namespace TooManyEmotes
         {
             return PerformEmote(emote);
         }
-        // The game calls this when the player moves while allowMovingWhileEmoting is off.
+        // Ends the emote, as moving does while allowMovingWhileEmoting is off.
         public void StopPerformingEmote() { StopEmote(); }
     }
 }
