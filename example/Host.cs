@@ -90,6 +90,7 @@ namespace Example
                 case "net":
                     return Net(w);
                 case "receive":
+                    if (!NetworkManager.Singleton.IsListening) return "offline: nothing arrives";
                     byte[] bytes = Convert.FromHexString(w[2]);
                     NetworkManager.Singleton.CustomMessagingManager.Receive(Channel, ulong.Parse(w[1]), bytes);
                     return "received " + bytes.Length + " bytes from " + w[1];

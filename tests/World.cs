@@ -38,6 +38,7 @@ namespace StrangeModel.Tests
         /// <summary>A new world with the given config lines, nothing loaded yet.</summary>
         public static void Fresh(params string[] config)
         {
+            if (Dir != null) Directory.Delete(Dir, true);
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             if (first == null) first = Statics().Where(f => !f.IsInitOnly).ToDictionary(f => f, f => f.GetValue(null));
             foreach (var kv in first) kv.Key.SetValue(null, kv.Value);
