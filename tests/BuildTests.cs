@@ -35,6 +35,7 @@ namespace StrangeModel.Tests
             Material body = Materials()[0];
             Assert.Equal(0.75f, body.GetFloat("_SmoothnessRemapMax"));
             Assert.True(body.IsKeywordEnabled("_ALPHATEST_ON"));
+            Assert.Equal(new Color(1f, 0.62f, 0.2f) * 3f, body.GetColor("_EmissiveColor"));
         }
 
         [Theory]

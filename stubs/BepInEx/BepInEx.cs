@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; } // full path of the DLL
-        public BaseUnityPlugin Instance { get; internal set; }
         internal Type type;
         public override string ToString() { return Metadata.Name + " " + Metadata.Version; }
 
@@ -57,7 +56,6 @@ namespace BepInEx
         {
             Type type = GetType();
             Info = Chainloader.pending?.type == type ? Chainloader.pending : PluginInfo.For(type, type.Assembly.Location);
-            Info.Instance = this;
             Logger = BepInEx.Logging.Logger.CreateLogSource(Info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), false);
         }
@@ -239,12 +237,9 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void Log(LogLevel level, object data) { lock (gate) Console.Out.WriteLine("[" + level + ": " + SourceName + "] " + data); }
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 
     public static class Logger

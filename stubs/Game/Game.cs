@@ -122,7 +122,6 @@ public class GrabbableObject : NetworkBehaviour
 public class EntranceTeleport : NetworkBehaviour
 {
     public bool isEntranceToBuilding;
-    public int entranceId;
     public int audioReverbPreset;
 }
 
@@ -146,7 +145,6 @@ public class StartOfRound : NetworkBehaviour
 {
     public static StartOfRound Instance;
     public GameNetcodeStuff.PlayerControllerB[] allPlayerScripts;
-    public GameNetcodeStuff.PlayerControllerB localPlayerController;
     public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Default", "Room", "Colliders");
     public Collider shipInnerRoomBounds;
     void Awake() { Instance = this; }

@@ -38,7 +38,6 @@ public static class Round
 
         round.allPlayerScripts = new PlayerControllerB[4];
         for (int i = 0; i < 4; i++) round.allPlayerScripts[i] = Player(i);
-        round.localPlayerController = Local;
         game.AddComponent<GameNetworkManager>().localPlayerController = Local;
         Local.isPlayerControlled = true;
     }

@@ -19,23 +19,21 @@ namespace UnityEngine.InputSystem
     // Changes made by the host are seen from the next InputSystem.Update.
     public class ButtonControl
     {
-        bool down, pressedSince, releasedSince;
+        bool down, pressedSince;
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
-        public bool wasReleasedThisFrame { get; private set; }
 
         internal void Set(bool value)
         {
             if (value == down) return;
             down = value;
-            if (value) pressedSince = true; else releasedSince = true;
+            if (value) pressedSince = true;
         }
         internal void Latch()
         {
             isPressed = down;
             wasPressedThisFrame = pressedSince;
-            wasReleasedThisFrame = releasedSince;
-            pressedSince = releasedSince = false;
+            pressedSince = false;
         }
     }
 
@@ -103,12 +101,6 @@ namespace UnityEngine.InputSystem
         {
             if (composite) return ReadVector().sqrMagnitude > 0f;
             foreach (Key k in keys) if (Held(k)) return true;
-            return false;
-        }
-        public bool WasPressedThisFrame()
-        {
-            if (Keyboard.current == null) return false;
-            foreach (Key k in keys) if (Keyboard.current[k].wasPressedThisFrame) return true;
             return false;
         }
         Vector2 ReadVector()

@@ -56,7 +56,6 @@ namespace Unity.Netcode
         readonly Buffer b;
 
         public FastBufferReader(byte[] buffer, Allocator allocator) { b = new Buffer { data = (byte[])buffer.Clone() }; }
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray(), allocator) { }
 
         public int Length { get { return b == null || b.data == null ? 0 : b.data.Length; } }
         public int Position { get { return b == null ? 0 : b.position; } }
@@ -71,30 +70,19 @@ namespace Unity.Netcode
         public void Dispose() { if (b != null) { b.data = null; b.position = 0; } }
     }
 
-    public class NamedMessage
-    {
-        public string Name;
-        public ulong ClientId;
-        public byte[] Bytes;
-        public NetworkDelivery Delivery;
-    }
-
     public class CustomMessagingManager
     {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
 
         readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
-        // Host side: each message sent, in order (the host drains it), and an event per message.
-        public readonly List<NamedMessage> Outbox = new List<NamedMessage>();
+        // Host side: an event per message sent.
         public event Action<string, ulong, byte[]> Sent;
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) { handlers[name] = callback; }
-        public void UnregisterNamedMessageHandler(string name) { handlers.Remove(name); }
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             byte[] bytes = messageStream.ToArray();
-            Outbox.Add(new NamedMessage { Name = messageName, ClientId = clientId, Bytes = bytes, Delivery = networkDelivery });
             if (Sent != null) Sent(messageName, clientId, bytes);
         }
 
@@ -116,8 +104,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; set; }
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
-        public bool IsHost { get { return IsServer && IsClient; } }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds { get { return clients; } }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -137,7 +123,7 @@ namespace Unity.Netcode
         bool Listen(bool server, ulong localId)
         {
             if (IsListening) return false;
-            IsListening = IsClient = true;
+            IsListening = true;
             IsServer = server;
             LocalClientId = localId;
             clients.Clear();
@@ -148,7 +134,7 @@ namespace Unity.Netcode
         }
         public void Shutdown()
         {
-            IsListening = IsServer = IsClient = false;
+            IsListening = IsServer = false;
             LocalClientId = 0;
             clients.Clear();
             CustomMessagingManager = null;
@@ -158,7 +144,5 @@ namespace Unity.Netcode
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool IsOwner { get; set; } = true;
-        public bool IsServer { get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer; } }
-        public bool IsHost { get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost; } }
     }
 }

@@ -7,10 +7,8 @@ namespace TooManyEmotes
     public class UnlockableEmote
     {
         public string emoteId;
-        public string emoteName;
 
-        public UnlockableEmote() { }
-        public UnlockableEmote(string id, string displayName = null) { emoteId = id; emoteName = displayName ?? id; }
+        public UnlockableEmote(string id, string displayName = null) { emoteId = id; }
     }
 
     public static class EmotesManager

@@ -29,14 +29,11 @@ namespace UnityEngine
             : (i < 39 ? "Left " : "Right ") + new[] { "Thumb", "Index", "Middle", "Ring", "Little" }[(i - 24) % 15 / 3] + " " + new[] { "Proximal", "Intermediate", "Distal" }[(i - 24) % 3]).ToArray();
         // Hips, Spine, Head and both sides' UpperLeg, LowerLeg, Foot, UpperArm, LowerArm, Hand.
         internal static readonly int[] Required = { 0, 7, 10, 1, 2, 3, 4, 5, 6, 13, 14, 15, 16, 17, 18 };
-        public static bool RequiredBone(int i) => Required.Contains(i);
     }
 
     public struct HumanLimit
     {
         public bool useDefaultValues;
-        public Vector3 min, max, center;
-        public float axisLength;
     }
 
     public struct HumanBone
@@ -96,7 +93,6 @@ namespace UnityEngine
         public bool isHuman => avatar != null && avatar.isHuman;
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public float speed { get; set; } = 1f;
 
         // Finds the mapped bone by name under this object, so it works on an Instantiate copy.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => isHuman && avatar.bones.TryGetValue((int)humanBoneId, out string n) ? Find(transform, n) : null;

@@ -13,12 +13,6 @@ namespace UnityEngine
         public UnityException(string message) : base(message) { }
     }
 
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    }
-
     public class Shader : Object
     {
         // The shaders the renderer holds; the host may change the set.
@@ -42,16 +36,10 @@ namespace UnityEngine
         int queue = -1;
 
         public Material(Shader shader) { this.shader = shader ?? throw new ArgumentNullException(nameof(shader)); }
-        public Material(Material m)
-        {
-            shader = m.shader; name = m.name; queue = m.queue; keywords = new HashSet<string>(m.keywords); tags = new Dictionary<string, string>(m.tags);
-            floats = new Dictionary<string, float>(m.floats); colors = new Dictionary<string, Color>(m.colors); textures = new Dictionary<string, Texture>(m.textures);
-        }
 
         public Shader shader { get; set; }
         // -1, the default, means the shader's queue (opaque geometry).
         public int renderQueue { get => queue >= 0 ? queue : (int)RenderQueue.Geometry; set => queue = value; }
-        public bool HasProperty(string n) => floats.ContainsKey(n) || colors.ContainsKey(n) || textures.ContainsKey(n);
         public void SetFloat(string n, float v) => floats[n] = v;
         public float GetFloat(string n) => floats.TryGetValue(n, out float v) ? v : 0f;
         public void SetColor(string n, Color v) => colors[n] = v;
@@ -61,7 +49,6 @@ namespace UnityEngine
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public string[] shaderKeywords { get => keywords.OrderBy(k => k, StringComparer.Ordinal).ToArray(); set { keywords.Clear(); keywords.UnionWith(value ?? new string[0]); } }
         public void SetOverrideTag(string tag, string value) { if (string.IsNullOrEmpty(value)) tags.Remove(tag); else tags[tag] = value; }
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out string v) ? v : defaultValue;
     }
@@ -85,10 +72,8 @@ namespace UnityEngine
         bool mips;
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public bool isDataSRGB { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false) { isDataSRGB = !linear; Init(width, height, textureFormat, mipChain); }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear = false) { Init(width, height, textureFormat, mipChain); }
         void Init(int w, int h, TextureFormat f, bool mipChain)
         {
             if (w <= 0 || h <= 0) throw new UnityException("Failed to create texture because of invalid parameters.");
@@ -116,8 +101,6 @@ namespace UnityEngine
             format = format == TextureFormat.RGB24 || format == TextureFormat.RGB565 ? TextureFormat.DXT1 : TextureFormat.DXT5;
         }
 
-        public bool Reinitialize(int width, int height) { Readable(); Init(width, height, format, mips); return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         internal void Load(int w, int h, TextureFormat f, Color32[] px, bool readable) { Init(w, h, f, mips); pixels = px; isReadable = readable; }
     }
 
@@ -152,7 +135,6 @@ namespace UnityEngine
     public class Mesh : Object
     {
         Vector3[] verts = new Vector3[0], norms = new Vector3[0];
-        Vector4[] tans = new Vector4[0];
         Vector2[] uv0 = new Vector2[0];
         BoneWeight[] weights = new BoneWeight[0];
         Matrix4x4[] binds = new Matrix4x4[0];
@@ -160,7 +142,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
         public Vector3[] vertices
         {
             get => (Vector3[])verts.Clone();
@@ -171,7 +152,6 @@ namespace UnityEngine
             }
         }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Channel(value, norms); }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Channel(value, tans); }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = Channel(value, uv0); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = Channel(value, weights); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
@@ -200,7 +180,6 @@ namespace UnityEngine
             else if (tris.Length % 3 != 0 || tris.Any(i => i < 0 || i >= verts.Length)) Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
             else { subs[submesh] = (int[])tris.Clone(); if (calculateBounds) RecalculateBounds(); }
         }
-        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
 
         public void RecalculateBounds()
         {
@@ -224,29 +203,8 @@ namespace UnityEngine
             norms = sum.Select(n => n.normalized).ToArray();
         }
 
-        // From the UVs' u direction where there are normals and UVs; (1, 0, 0, 1) elsewhere.
-        public void RecalculateTangents()
-        {
-            Vector3[] sum = new Vector3[verts.Length];
-            int[] t = Tris.ToArray();
-            if (uv0.Length == verts.Length && norms.Length == verts.Length)
-                for (int i = 0; i < t.Length; i += 3)
-                {
-                    int a = t[i], b = t[i + 1], c = t[i + 2];
-                    Vector2 d1 = new Vector2(uv0[b].x - uv0[a].x, uv0[b].y - uv0[a].y), d2 = new Vector2(uv0[c].x - uv0[a].x, uv0[c].y - uv0[a].y);
-                    float det = d1.x * d2.y - d2.x * d1.y;
-                    if (Math.Abs(det) < 1e-12f) continue;
-                    Vector3 u = ((verts[b] - verts[a]) * d2.y - (verts[c] - verts[a]) * d1.y) * (1f / det);
-                    sum[a] += u; sum[b] += u; sum[c] += u;
-                }
-            tans = new Vector4[verts.Length];
-            for (int i = 0; i < verts.Length; i++)
-            {
-                Vector3 u = norms.Length == verts.Length ? sum[i] - norms[i] * Vector3.Dot(norms[i], sum[i]) : Vector3.zero;
-                u = u.sqrMagnitude > 1e-12f ? u.normalized : Vector3.right;
-                tans[i] = new Vector4(u.x, u.y, u.z, 1f);
-            }
-        }
+        // Nothing reads tangents, so there are none to compute.
+        public void RecalculateTangents() { }
     }
 
     public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
@@ -257,35 +215,19 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        Material own;
-        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
         public Material sharedMaterial { get => mats.FirstOrDefault(); set => mats = new[] { value }.Concat(mats.Skip(1)).ToArray(); }
-        // The first read gives this renderer its own copy, as in Unity.
-        public Material material
-        {
-            get { Material m = sharedMaterial; if (m != null && m != own) sharedMaterial = own = new Material(m) { name = m.name + " (Instance)" }; return sharedMaterial; }
-            set => sharedMaterial = value;
-        }
-        // World bounds, unrotated: the local box moved and scaled by t.
-        public virtual Bounds bounds => World(new Bounds(), transform);
-        internal static Bounds World(Bounds b, Transform t) => new Bounds(t.TransformPoint(b.center), Vector3.Scale(b.size, t.lossyScale));
-        internal override void Remap(Dictionary<Object, Object> map) { own = null; base.Remap(map); }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public class MeshRenderer : Renderer
-    {
-        public override Bounds bounds => World(GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? new Bounds(), transform);
-    }
+    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -295,8 +237,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public Bounds localBounds { get; set; }
         public SkinQuality quality { get; set; }
-        public bool updateWhenOffscreen { get; set; }
-        public override Bounds bounds => World(localBounds, rootBone != null ? rootBone : transform);
     }
 
     public class TrailRenderer : Renderer
@@ -305,7 +245,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
     }
 
     public class Light : Behaviour
@@ -319,40 +258,23 @@ namespace UnityEngine
 
     public struct GradientColorKey
     {
-        public Color color; public float time;
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f) };
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys.OrderBy(k => k.time).ToArray(); this.alphaKeys = alphaKeys.OrderBy(k => k.time).ToArray(); }
-        public Color Evaluate(float t)
-        {
-            Color c = Blend(colorKeys.Select(k => (k.time, k.color)).ToArray(), t);
-            c.a = Blend(alphaKeys.Select(k => (k.time, new Color(0f, 0f, 0f, k.alpha))).ToArray(), t).a;
-            return c;
-        }
-        static Color Blend((float time, Color v)[] k, float t)
-        {
-            int i = Array.FindIndex(k, e => t <= e.time);
-            if (k.Length == 0) return Color.white;
-            if (i <= 0) return k[i < 0 ? k.Length - 1 : 0].v;
-            return Color.Lerp(k[i - 1].v, k[i].v, (t - k[i - 1].time) / Math.Max(1e-6f, k[i].time - k[i - 1].time));
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value, float inTangent = 0f, float outTangent = 0f) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     public class AnimationCurve
@@ -363,18 +285,7 @@ namespace UnityEngine
         public int length => k.Length;
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
-            float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-        // Cubic Hermite between keys, clamped outside them.
-        public float Evaluate(float t)
-        {
-            int i = Array.FindIndex(k, e => t <= e.time);
-            if (k.Length == 0) return 0f;
-            if (i <= 0) return k[i < 0 ? k.Length - 1 : 0].value;
-            Keyframe a = k[i - 1], b = k[i];
-            float dt = b.time - a.time, s = (t - a.time) / dt, s2 = s * s, s3 = s2 * s;
-            return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * dt * a.outTangent + (3f * s2 - 2f * s3) * b.value + (s3 - s2) * dt * b.inTangent;
+            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         }
     }
 
@@ -406,12 +317,9 @@ namespace UnityEngine
         List<float> deaths = new List<float>();
         bool playing = true, emitting = true;
 
-        // Host side: every particle asked for through Emit since the system was made.
-        public int totalEmitted { get; private set; }
         // Live particles: each lives for the longest start lifetime after it is emitted, up to maxParticles at once.
         public int particleCount { get { deaths.RemoveAll(d => d <= Time.time); return deaths.Count; } }
         public bool isPlaying => playing && (emitting || particleCount > 0);
-        public bool isEmitting => playing && emitting;
 
         public void Play(bool withChildren = true) => playing = emitting = true;
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
@@ -419,10 +327,8 @@ namespace UnityEngine
             emitting = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { deaths.Clear(); playing = false; }
         }
-        public void Clear(bool withChildren = true) => deaths.Clear();
         public void Emit(int count)
         {
-            totalEmitted += Math.Max(0, count);
             for (int i = Math.Min(count, maxParticles - particleCount); i > 0; i--) deaths.Add(Time.time + startLifetime.Max);
         }
         internal override void Remap(Dictionary<Object, Object> map) { deaths = new List<float>(deaths); base.Remap(map); }
@@ -486,19 +392,15 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             internal float Max => curve == null ? Math.Max(constantMin, constantMax) : curve.length == 0 ? 0f : curve.keys.Max(k => k.value) * curveMultiplier;
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public Color colorMin, colorMax;
-            public Gradient gradient;
-            public MinMaxGradient(Color color) : this() { colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; }
-            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
+            public MinMaxGradient(Color color) { }
+            public MinMaxGradient(Color min, Color max) { }
+            public MinMaxGradient(Gradient gradient) { }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }

@@ -26,7 +26,6 @@ namespace UnityEngine
 
         // Offsets count sample frames (one value per channel); data running past the end wraps to the start.
         public bool SetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, true);
-        public bool GetData(float[] data, int offsetSamples) => Copy(data, offsetSamples, false);
         bool Copy(float[] d, int offset, bool set)
         {
             if (offset < 0 || offset >= samples) { Debug.LogError("AudioClip: invalid offsetSamples"); return false; }
@@ -56,7 +55,6 @@ namespace UnityEngine
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         public void Play() { playing = true; startedAt = Time.time; }
-        public void Stop() => playing = false;
         // From Play until clip.length / |pitch| seconds of Time.time have passed, or for ever while looping.
         public bool isPlaying => playing && clip != null && isActiveAndEnabled && (loop || Math.Abs(pitch) < 1e-6f || Time.time - startedAt < clip.length / Math.Abs(pitch));
     }
@@ -70,7 +68,7 @@ namespace UnityEngine.Audio
         public AudioMixer(string name, params string[] groupNames) { this.name = name; foreach (string g in groupNames) AddGroup(g); }
 
         // Host side: adds a group with this name (a path such as "Master/SFX" does too).
-        public AudioMixerGroup AddGroup(string name) { AudioMixerGroup g = new AudioMixerGroup { name = name, audioMixer = this }; groups.Add(g); return g; }
+        public AudioMixerGroup AddGroup(string name) { AudioMixerGroup g = new AudioMixerGroup { name = name }; groups.Add(g); return g; }
         // The groups whose names contain subPath, ignoring case.
         public AudioMixerGroup[] FindMatchingGroups(string subPath) => groups.Where(g => g != null && g.name.IndexOf(subPath ?? "", StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
     }
@@ -78,6 +76,5 @@ namespace UnityEngine.Audio
     public class AudioMixerGroup : Object
     {
         internal AudioMixerGroup() { }
-        public AudioMixer audioMixer { get; internal set; }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for Unity's object model: Object, GameObject, components, the Transform
 // hierarchy, MonoBehaviour messages, Time and the frame loop (Engine.Frame), run by the host.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -91,7 +90,6 @@ namespace UnityEngine
         internal bool keepOnLoad;
         bool active = true;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Transform transform { get; private set; }
 
         public GameObject() : this("New Game Object") { }
@@ -143,13 +141,11 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
         public Component GetComponent(Type type) { return components.FirstOrDefault(c => type.IsInstanceOfType(c) && c != null); }
-        public T[] GetComponents<T>() { return components.Where(c => c is T && c != null).Cast<T>().ToArray(); }
         public T GetComponentInChildren<T>() { return transform.GetComponentInChildren<T>(); }
-        public T GetComponentInParent<T>() { return transform.GetComponentInParent<T>(); }
 
         internal GameObject CloneTree(Dictionary<Object, Object> map)
         {
-            GameObject copy = new GameObject(name) { layer = layer, tag = tag, active = active, hideFlags = hideFlags };
+            GameObject copy = new GameObject(name) { layer = layer, active = active, hideFlags = hideFlags };
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.localPosition = transform.localPosition;
@@ -191,12 +187,9 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } }
         internal bool awoken, started, onEnabled;
 
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
-        public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>()
         {
             T found = gameObject.GetComponent<T>();
@@ -248,7 +241,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
@@ -259,11 +252,8 @@ namespace UnityEngine
         public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
-        public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
-        public Transform Find(string n) { return children.FirstOrDefault(c => c.name == n); }
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
 
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation; Vector3 lossy = lossyScale;
@@ -282,7 +272,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return localPos; } set { localPos = value; } }
         public Quaternion localRotation { get { return localRot; } set { localRot = value; } }
         public Vector3 localScale { get { return scale; } set { scale = value; } }
-        public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRot = Quaternion.Euler(value.x, value.y, value.z); } }
 
         public Vector3 position
         {
@@ -294,7 +283,6 @@ namespace UnityEngine
             get { return parentTransform == null ? localRot : parentTransform.rotation * localRot; }
             set { localRot = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value.x, value.y, value.z); } }
         public Vector3 lossyScale
         {
             get { Vector3 p = parentTransform == null ? Vector3.one : parentTransform.lossyScale; return new Vector3(p.x * scale.x, p.y * scale.y, p.z * scale.z); }
@@ -308,29 +296,17 @@ namespace UnityEngine
             get { Matrix4x4 own = Matrix4x4.TRS(localPos, localRot, scale); return parentTransform == null ? own : parentTransform.localToWorldMatrix * own; }
         }
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
-        public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public void Translate(Vector3 d) { position = position + d; }
-        public void LookAt(Vector3 target) { rotation = Quaternion.LookRotation(target - position); }
     }
 
-    public class Camera : Behaviour
-    {
-        public float fieldOfView { get; set; } = 60f;
-        public static Camera main { get { return Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled); } }
-    }
+    public class Camera : Behaviour { }
 
     public static class Time
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get { return deltaTime; } }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Debug
@@ -411,11 +387,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
-    public struct Scene
-    {
-        public string name { get; internal set; }
-        public bool isLoaded { get; internal set; }
-    }
+    public struct Scene { }
 
     public static class SceneManager
     {
@@ -425,7 +397,7 @@ namespace UnityEngine.SceneManagement
         public static Scene LoadScene(string name)
         {
             foreach (GameObject g in Engine.Objects) if (g.transform.parent == null && !g.keepOnLoad) g.DestroyNow();
-            Scene scene = new Scene { name = name, isLoaded = true };
+            Scene scene = new Scene();
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
             return scene;
         }

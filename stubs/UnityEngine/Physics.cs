@@ -93,7 +93,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
     public struct LayerMask
@@ -105,11 +104,7 @@ namespace UnityEngine
             names[4] = "Water"; names[5] = "UI"; names[8] = "Room"; names[11] = "Colliders"; names[19] = "Enemies";
         }
 
-        public int value { get; set; }
-        public static implicit operator int(LayerMask m) { return m.value; }
-        public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
         public static int NameToLayer(string layerName) { return Array.IndexOf(names, layerName); }
-        public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? names[layer] ?? "" : ""; }
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -120,7 +115,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5;
         const int Layers = DefaultRaycastLayers;
         const float Inf = Mathf.Infinity;
         const QueryTriggerInteraction Global = QueryTriggerInteraction.UseGlobal;
@@ -156,30 +151,14 @@ namespace UnityEngine
         {
             return Nearest(Cast(origin, direction, 0f, maxDistance, layerMask, q), out hitInfo);
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = Layers, QueryTriggerInteraction q = Global)
-        {
-            return Raycast(origin, direction, out RaycastHit _, maxDistance, layerMask, q);
-        }
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = Layers, QueryTriggerInteraction q = Global)
         {
             return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        }
-        public static bool Raycast(Ray ray, float maxDistance = Inf, int layerMask = Layers, QueryTriggerInteraction q = Global)
-        {
-            return Raycast(ray.origin, ray.direction, out RaycastHit _, maxDistance, layerMask, q);
-        }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = Layers, QueryTriggerInteraction q = Global)
-        {
-            return Cast(origin, direction, 0f, maxDistance, layerMask, q);
         }
         /// <summary>Every collider the swept sphere touches, unordered; one overlapping at the start has distance 0 and point zero.</summary>
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Inf, int layerMask = Layers, QueryTriggerInteraction q = Global)
         {
             return Cast(origin, direction, Math.Max(radius, 1e-6f), maxDistance, layerMask, q);
-        }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = Global)
-        {
-            return Candidates(layerMask, q).Where(c => c.Cast(position, Vector3.up, Math.Max(radius, 1e-6f), out float t, out Vector3 _, out Vector3 _) && t == 0f).ToArray();
         }
     }
 }
@@ -189,7 +168,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public bool hit { get; set; }
     }
@@ -210,7 +188,7 @@ namespace UnityEngine.AI
                 Bounds b = box.bounds;
                 Vector3 top = new Vector3(Mathf.Clamp(sourcePosition.x, b.min.x, b.max.x), b.max.y, Mathf.Clamp(sourcePosition.z, b.min.z, b.max.z));
                 float d = (top - sourcePosition).magnitude;
-                if (d <= maxDistance && d < hit.distance) hit = new NavMeshHit { position = top, normal = Vector3.up, distance = d, hit = true };
+                if (d <= maxDistance && d < hit.distance) hit = new NavMeshHit { position = top, distance = d, hit = true };
             }
             return hit.hit;
         }
@@ -218,10 +196,7 @@ namespace UnityEngine.AI
 
     public class NavMeshAgent : Behaviour
     {
-        public float speed { get; set; } = 3.5f;
-        public Vector3 destination { get; set; }
         public bool isOnNavMesh { get { return isActiveAndEnabled && NavMesh.SamplePosition(transform.position, out NavMeshHit _, 0.6f, NavMesh.AllAreas); } }
-        public bool SetDestination(Vector3 target) { destination = target; return isOnNavMesh; }
 
         /// <summary>Moves to the navigation mesh within 1 m of the point; false when there is none.</summary>
         public bool Warp(Vector3 newPosition)
