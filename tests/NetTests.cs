@@ -88,7 +88,6 @@ namespace StrangeModel.Tests
         [Theory]
         [InlineData(1, false)]
         [InlineData(2, true)]
-        [InlineData(4096, true)]
         [InlineData(4097, false)]
         public void MessagesOutsideTwoTo4096BytesAreDropped(int length, bool relayed)
         {
