@@ -12,7 +12,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        int id = ++nextId;
         string objectName = "";
         internal bool destroyed;
 
@@ -43,20 +43,19 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            return Engine.objects.Where(g => !g.destroyed && g.activeInHierarchy)
+            return Engine.objects.Where(g => g.activeInHierarchy)
                 .SelectMany(g => g.components).OfType<T>().Where(c => c != null).ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static T Instantiate<T>(T original) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component).gameObject;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             GameObject copy = source.CloneTree(map);
             copy.name = source.name + "(Clone)";
             foreach (Object made in map.Values) made.Remap(map);
-            copy.transform.SetParent(parent, false);
-            if (parent == null) { copy.transform.localPosition = source.transform.position; copy.transform.localRotation = source.transform.rotation; }
+            copy.transform.localPosition = source.transform.position;
+            copy.transform.localRotation = source.transform.rotation;
             copy.Activate();
             return (T)map[original];
         }
@@ -80,8 +79,15 @@ namespace UnityEngine
             }
         }
 
-        internal Object ShallowCopy() { Object o = (Object)MemberwiseClone(); Engine.ResetIdentity(o); return o; }
-        internal void SetId() { typeof(Object).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, ++nextId); }
+        // A copy with its own identity that has not yet been woken.
+        internal Object ShallowCopy()
+        {
+            Object o = (Object)MemberwiseClone();
+            o.id = ++nextId;
+            o.destroyed = false;
+            if (o is Component c) c.awoken = c.started = c.onEnabled = false;
+            return o;
+        }
     }
 
     public class GameObject : Object
@@ -92,7 +98,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -248,7 +253,7 @@ namespace UnityEngine
         Vector3 localPos, scale = Vector3.one;
         Quaternion localRot = Quaternion.identity;
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
+        public Transform parent { get { return parentTransform; } }
         public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
@@ -287,7 +292,7 @@ namespace UnityEngine
         {
             get { Vector3 p = parentTransform == null ? Vector3.one : parentTransform.lossyScale; return new Vector3(p.x * scale.x, p.y * scale.y, p.z * scale.z); }
         }
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
+        public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
 
@@ -325,13 +330,6 @@ namespace UnityEngine
         static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
 
         public static IEnumerable<GameObject> Objects { get { return objects.Where(g => !g.destroyed).ToList(); } }
-
-        internal static void ResetIdentity(Object o)
-        {
-            o.SetId();
-            o.destroyed = false;
-            if (o is Component c) { c.awoken = c.started = c.onEnabled = false; }
-        }
 
         internal static void Send(Component c, string message)
         {
