@@ -156,6 +156,25 @@ namespace StrangeModel
             RenderPipelineManager.beginContextRendering -= OnBeginRendering;
         }
 
+        // Runs before the animation, so a bone the clip poses keeps that pose and every other
+        // cape bone is at rest when rendering begins.
+        private void Update()
+        {
+            if (!ready)
+            {
+                return;
+            }
+            foreach (Chain chain in chains)
+            {
+                for (int i = 0; i < chain.bones.Length; i++)
+                {
+                    // Every cape bone returns to its rest rotation first, so the targets never
+                    // build on last frame's solved rotations.
+                    chain.bones[i].localRotation = chain.rest[i];
+                }
+            }
+        }
+
         // Runs once per frame before rendering, after the animation has posed the bones.
         private void OnBeginRendering(ScriptableRenderContext context, List<Camera> cameras)
         {
@@ -194,16 +213,6 @@ namespace StrangeModel
             Vector3 drag = -transform.forward;
             Vector3 gravity = Vector3.down * (levitating ? 2.5f : 9.8f);
             Vector3 lift = levitating ? drag * 7f + Vector3.up * 3.5f : Vector3.zero;
-
-            foreach (Chain chain in chains)
-            {
-                for (int i = 0; i < chain.bones.Length; i++)
-                {
-                    // Every cape bone returns to its rest rotation first, so the targets never
-                    // build on last frame's solved rotations.
-                    chain.bones[i].localRotation = chain.rest[i];
-                }
-            }
 
             // The first level of a chain stays on the model, and a point that has
             // never been set starts there rather than at the origin. Reseeded after a
@@ -254,7 +263,7 @@ namespace StrangeModel
             }
             primed = true;
 
-            // A reseeded frame leaves the bones at rest, with no solving and no write-back.
+            // A reseeded frame leaves the bones as posed, with no solving and no write-back.
             if (reseed)
             {
                 return;

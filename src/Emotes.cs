@@ -142,7 +142,8 @@ namespace StrangeModel
         internal static void AllowMoving(bool on)
         {
             Find();
-            if (!available || allowMovingProperty == null)
+            // A forced switch is still restored after the bridge has turned itself off.
+            if ((!available && !allowMovingForced) || allowMovingProperty == null)
             {
                 return;
             }

@@ -36,8 +36,8 @@ namespace StrangeModel
         internal static GameObject GetTemplate(PlayerControllerB player)
         {
             float scale = GetScale(player);
-            // The template keeps unit scale; the computed scale only feeds the hips offset here.
-            template.transform.localScale = Vector3.one;
+            // Copies of the template start at the computed scale, which the hips offset assumes.
+            template.transform.localScale = Vector3.one * scale;
             offsets.rootPositionOffset = GetHipsOffset(scale);
             offsets.GenerateViewModel = Plugin.GenerateViewModel.Value;
             return template;

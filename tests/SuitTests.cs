@@ -29,6 +29,7 @@ namespace StrangeModel.Tests
             Assert.True(Model.activeSelf);
             Assert.Equal(StrangeAssets.GetScale(World.Player(0)), Model.transform.localScale.x, 5);
             Assert.Equal(0.98777f, Model.transform.localScale.x, 4);
+            Assert.Equal(0.98777f, StrangeAssets.GetTemplate(World.Player(0)).transform.localScale.x, 4);
             // The player's hips sit at 1.1868 x 0.8; the model's, at 1.0 x scale, plus HipsOffset.
             Assert.Equal(0.1f + 0.98777f - 0.94944f, Model.GetComponent<AvatarBodyUpdater.OffsetBuilder>().rootPositionOffset.y, 4);
             Assert.Contains("Tip: Doctor Strange: Daggers: LMB (empty hands) / F   Shield: hold C", said);
@@ -94,6 +95,27 @@ namespace StrangeModel.Tests
             Vector3 last = Tip(2);
             for (int i = 0; i < 60; i++) { World.Run("wait 0.0167"); moved += (Tip(2) - last).magnitude; last = Tip(2); }
             return moved;
+        }
+
+        // Stands in for an animation clip that turns a cape bone every frame after Update.
+        class Clip : MonoBehaviour
+        {
+            public Transform bone;
+            public Quaternion pose;
+            void LateUpdate() { bone.localRotation = pose; }
+        }
+
+        [Fact]
+        public void CapeFollowsTheAnimatedPose()
+        {
+            World.Start();
+            World.Run("suit Strange", "wait 0.5");
+            Vector3 rest = Tip(1);
+            Clip clip = Model.AddComponent<Clip>();
+            clip.bone = Bone(Model.transform, "Cape01_1");
+            clip.pose = clip.bone.localRotation * Quaternion.Euler(0f, 0f, 60f);
+            World.Run("wait 1");
+            Assert.True((Tip(1) - rest).magnitude > 0.3f, "the tip swings with the clip: " + Tip(1) + " against " + rest);
         }
 
         [Fact]
