@@ -69,7 +69,7 @@ namespace StrangeModel
         /// </summary>
         private static object Emote(string id)
         {
-            System.Collections.IDictionary dict = dictField.GetValue(null) as System.Collections.IDictionary;
+            IDictionary dict = dictField.GetValue(null) as IDictionary;
             if (dict == null || !dict.Contains(id))
             {
                 return null;

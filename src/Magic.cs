@@ -4,7 +4,6 @@ using System.IO;
 using BepInEx;
 using GameNetcodeStuff;
 using ModelReplacement;
-using StrangeModel;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -38,7 +37,7 @@ namespace StrangeModel
         static float nextEmoteTry;
         static InputAction moveAction;
 
-        internal static GameNetcodeStuff.PlayerControllerB Local
+        internal static PlayerControllerB Local
         {
             get
             {
@@ -49,24 +48,24 @@ namespace StrangeModel
         /// <summary>
         /// Null gives -1, which PlayerAt rejects and no key in casters uses.
         /// </summary>
-        internal static int IndexOf(GameNetcodeStuff.PlayerControllerB p)
+        internal static int IndexOf(PlayerControllerB p)
         {
             return p != null ? (int)p.playerClientId : -1;
         }
 
-        internal static GameNetcodeStuff.PlayerControllerB PlayerAt(int index)
+        internal static PlayerControllerB PlayerAt(int index)
         {
             if (StartOfRound.Instance == null || index < 0 || index >= StartOfRound.Instance.allPlayerScripts.Length) return null;
             return StartOfRound.Instance.allPlayerScripts[index];
         }
 
-        internal static bool IsStrange(GameNetcodeStuff.PlayerControllerB p)
+        internal static bool IsStrange(PlayerControllerB p)
         {
             StrangeReplacement sr = p != null ? p.GetComponent<StrangeReplacement>() : null;
             return sr != null && sr.enabled;
         }
 
-        internal static bool IsLevitating(GameNetcodeStuff.PlayerControllerB p)
+        internal static bool IsLevitating(PlayerControllerB p)
         {
             Caster c;
             return p != null && casters.TryGetValue(IndexOf(p), out c) && c.levitate != null;
@@ -74,7 +73,7 @@ namespace StrangeModel
 
         // The caster of a shield is always protected by it; anyone else is protected while standing
         // behind the disc.
-        internal static bool IsProtected(GameNetcodeStuff.PlayerControllerB victim)
+        internal static bool IsProtected(PlayerControllerB victim)
         {
             foreach (var kv in casters)
             {
@@ -140,7 +139,7 @@ namespace StrangeModel
             // The entry is created before the player is looked up. An event for an index with no
             // player still leaves an empty Caster behind.
             Caster c = Get(player);
-            GameNetcodeStuff.PlayerControllerB who = PlayerAt(player);
+            PlayerControllerB who = PlayerAt(player);
             // The local player's own events come through here too. mine is what keeps a teleport
             // from being applied a second time to someone who already moved.
             bool mine = who != null && who == Local;
@@ -231,7 +230,7 @@ namespace StrangeModel
 
         void Update()
         {
-            GameNetcodeStuff.PlayerControllerB me = Local;
+            PlayerControllerB me = Local;
             float now = Time.time;
 
             // An error here is logged and dropped, so portal timeouts and travel below still run
@@ -254,7 +253,7 @@ namespace StrangeModel
                     }
                 }
 
-                GameNetcodeStuff.PlayerControllerB p = PlayerAt(kv.Key);
+                PlayerControllerB p = PlayerAt(kv.Key);
                 // Shield and levitation effects are taken down for players who are gone, dead or
                 // not controlled. Portals are left to their timer.
                 if (p == null || p.isPlayerDead || !p.isPlayerControlled)
@@ -273,7 +272,7 @@ namespace StrangeModel
             catch (Exception e) { Plugin.Log.LogWarning("Portal travel failed: " + e.Message); }
         }
 
-        static void LocalCaster(GameNetcodeStuff.PlayerControllerB me, float now)
+        static void LocalCaster(PlayerControllerB me, float now)
         {
             int idx = IndexOf(me);
             bool magician = IsStrange(me) && !me.isPlayerDead && me.isPlayerControlled;
@@ -352,7 +351,7 @@ namespace StrangeModel
             // Raising the shield needs more than 0.3 energy, but keeping it up only needs more
             // than 0. This stops it flickering on and off when the pool is nearly empty. The
             // middle button does not check handFree.
-            bool wantShield = able && shieldEnergy > (shieldHeld ? 0f : 0.3f * 1f) && (Held(kb, Plugin.ShieldKey.Value) || (Plugin.MouseWhenEmptyHanded.Value && mouse != null && mouse.middleButton.isPressed));
+            bool wantShield = able && shieldEnergy > (shieldHeld ? 0f : 0.3f) && (Held(kb, Plugin.ShieldKey.Value) || (Plugin.MouseWhenEmptyHanded.Value && mouse != null && mouse.middleButton.isPressed));
             // A message goes out only on a change, so holding the key sends one event rather than
             // one per frame.
             if (wantShield != shieldHeld) SetShield(idx, wantShield);
@@ -371,7 +370,7 @@ namespace StrangeModel
             }
         }
 
-        static bool CanCast(GameNetcodeStuff.PlayerControllerB me)
+        static bool CanCast(PlayerControllerB me)
         {
             if (me.inTerminalMenu || me.isTypingChat || me.inSpecialInteractAnimation || me.isClimbingLadder) return false;
             if (me.quickMenuManager != null && me.quickMenuManager.isMenuOpen) return false;
@@ -412,7 +411,7 @@ namespace StrangeModel
             return kb != null && TryKey(name, out k) && kb[k].wasPressedThisFrame;
         }
 
-        static Ray Aim(GameNetcodeStuff.PlayerControllerB me, out Vector3 point, float range)
+        static Ray Aim(PlayerControllerB me, out Vector3 point, float range)
         {
             Transform cam = me.gameplayCamera.transform;
             Ray ray = new Ray(cam.position, cam.forward);
@@ -426,7 +425,7 @@ namespace StrangeModel
 
         // ------------------------------------------------------------------ daggers
 
-        static void CastDaggers(GameNetcodeStuff.PlayerControllerB me, int index)
+        static void CastDaggers(PlayerControllerB me, int index)
         {
             Transform cam = me.gameplayCamera.transform;
             Vector3 target;
@@ -484,7 +483,7 @@ namespace StrangeModel
         }
 
         // Restarts the levitation act if it has stopped while the effect still runs.
-        static void KeepLevitateEmote(GameNetcodeStuff.PlayerControllerB me, float now)
+        static void KeepLevitateEmote(PlayerControllerB me, float now)
         {
             string act = Plugin.LevitateEmote.Value;
             if (string.IsNullOrEmpty(act) || now < nextEmoteTry || Emotes.IsPerforming(act)) return;
@@ -500,7 +499,7 @@ namespace StrangeModel
 
         // ------------------------------------------------------------------ portals
 
-        static void PortalKey(GameNetcodeStuff.PlayerControllerB me, int index, float now)
+        static void PortalKey(PlayerControllerB me, int index, float now)
         {
             Caster c = Get(index);
             bool existing = c.portals[0] != null || c.portals[1] != null;
@@ -550,7 +549,7 @@ namespace StrangeModel
         /// Where a portal window goes when you point at something. Can be a wall, the floor of a slope,
         /// or mid air - the window is upright in every case.
         /// </summary>
-        static bool PlacePortal(GameNetcodeStuff.PlayerControllerB me, out Vector3 pos, out Vector3 fwd)
+        static bool PlacePortal(PlayerControllerB me, out Vector3 pos, out Vector3 fwd)
         {
             Transform cam = me.gameplayCamera.transform;
             int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
@@ -637,7 +636,7 @@ namespace StrangeModel
             return null;
         }
 
-        static void PortalTravel(GameNetcodeStuff.PlayerControllerB me, float now)
+        static void PortalTravel(PlayerControllerB me, float now)
         {
             if (now < travelReady || me.inSpecialInteractAnimation) return;
             PortalFx into;
@@ -709,7 +708,7 @@ namespace StrangeModel
         }
 
         /// <summary>The same reverb the level's own entrances apply for whichever side the player is on.</summary>
-        static void SetReverb(GameNetcodeStuff.PlayerControllerB me, bool inside)
+        static void SetReverb(PlayerControllerB me, bool inside)
         {
             try
             {

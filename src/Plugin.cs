@@ -138,9 +138,8 @@ namespace StrangeModel
                 {
                     string trimmed = name.Trim();
                     if (trimmed.Length == 0) continue;
-                    // global:: resolves ModelReplacement from the root namespace, whatever names
-                    // exist inside StrangeModel. A name listed twice is registered twice.
-                    global::ModelReplacement.ModelReplacementAPI.RegisterSuitModelReplacement(trimmed, typeof(StrangeReplacement));
+                    // A name listed twice is registered twice.
+                    ModelReplacementAPI.RegisterSuitModelReplacement(trimmed, typeof(StrangeReplacement));
                     Log.LogInfo("Suit '" + trimmed + "' now wears the Doctor Strange model.");
                 }
                 Log.LogInfo("Doctor Strange model ready in " + (Time.realtimeSinceStartup - start).ToString("0.0") + " s.");

@@ -21,7 +21,7 @@ namespace StrangeModel
         internal static string Directory;
         private static GameObject template;
         private static SkinnedMeshRenderer body;
-        private static ModelReplacement.AvatarBodyUpdater.OffsetBuilder offsets;
+        private static AvatarBodyUpdater.OffsetBuilder offsets;
         private static Quaternion hipsRest = Quaternion.identity;
         private static Bounds meshBounds;
         /// <summary>
@@ -354,7 +354,7 @@ namespace StrangeModel
             GameObject itemHolder = new GameObject("ItemHolder");
             itemHolder.transform.SetParent(byName["RightHand"], false);
 
-            offsets = root.AddComponent<ModelReplacement.AvatarBodyUpdater.OffsetBuilder>();
+            offsets = root.AddComponent<AvatarBodyUpdater.OffsetBuilder>();
             offsets.itemHolder = itemHolder;
 
             // Counts the bones with a driver that the avatar maps to their own human bone.
