@@ -488,10 +488,10 @@ namespace StrangeModel
                       new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
             col.color = g;
 
-            var size2 = ps.sizeOverLifetime;
-            size2.enabled = true;
+            var sizeOverLife = ps.sizeOverLifetime;
+            sizeOverLife.enabled = true;
             // Size shrinks from 1 to 0 over each spark's life.
-            size2.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0f));
+            sizeOverLife.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0f));
 
             var renderer = go.GetComponent<ParticleSystemRenderer>();
             // 加算。粒子は光であって、物ではない。

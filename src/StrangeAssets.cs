@@ -57,8 +57,8 @@ namespace StrangeModel
                 float armScale = gameArm / modelArm;
                 // Player shoulder height estimated from the leg ratio, over the model's. A 0.8 leg
                 // gives 1.8379 × 0.8 ≈ 1.470; with a 1.2 model shoulder height that gives 1.225.
-                float kneeScale = GameShoulderPerLeg * gameLeg / modelShoulderHeight;
-                fitted = 0.5f * (armScale + kneeScale);
+                float shoulderScale = GameShoulderPerLeg * gameLeg / modelShoulderHeight;
+                fitted = 0.5f * (armScale + shoulderScale);
             }
             // The user multiplier is clamped to 0.2–5 whatever the fit.
             return fitted * Mathf.Clamp(Plugin.ScaleMultiplier.Value, 0.2f, 5f);
@@ -71,11 +71,11 @@ namespace StrangeModel
             float delta = Plugin.HipsOffset.Value;
             if (gameLeg > 0f)
             {
-                float gameHipsToHead = GameHipsPerLeg * gameLeg;
-                float modelHipsToHead = scale * modelHipsHeight;
+                float gameHipsHeight = GameHipsPerLeg * gameLeg;
+                float scaledHipsHeight = scale * modelHipsHeight;
                 // Example: leg 0.8 puts the player's hips at 1.1868 × 0.8 ≈ 0.949. Model hips at
                 // 0.8 scaled by 1.2 sit at 0.96, so delta grows by 0.011.
-                delta += modelHipsToHead - gameHipsToHead;
+                delta += scaledHipsHeight - gameHipsHeight;
             }
             // Dividing by the spine's world scale turns the distance into the rig's scaled units.
             // The inverse rest rotation expresses world up in the model hips' local frame.

@@ -27,9 +27,9 @@ namespace StrangeModel
 
         private void Update()
         {
-            NetworkManager N = NetworkManager.Singleton;
+            NetworkManager network = NetworkManager.Singleton;
             CustomMessagingManager wanted =
-                N != null && N.IsListening ? N.CustomMessagingManager : null;
+                network != null && network.IsListening ? network.CustomMessagingManager : null;
 
             if (wanted == registeredOn) return;
             registeredOn = wanted;
@@ -37,7 +37,7 @@ namespace StrangeModel
             if (wanted != null)
             {
                 wanted.RegisterNamedMessageHandler(Channel, OnMessage);
-                Plugin.Log.LogInfo("Spell messages registered (" + (N.IsServer ? "host" : "client") + ").");
+                Plugin.Log.LogInfo("Spell messages registered (" + (network.IsServer ? "host" : "client") + ").");
             }
 
             Magic.ResetAll();
@@ -47,8 +47,8 @@ namespace StrangeModel
         {
             get
             {
-                NetworkManager N = NetworkManager.Singleton;
-                return N != null && N.IsListening && registeredOn != null;
+                NetworkManager network = NetworkManager.Singleton;
+                return network != null && network.IsListening && registeredOn != null;
             }
         }
 
@@ -73,9 +73,9 @@ namespace StrangeModel
 
             if (!Online) return;
 
-            NetworkManager N = NetworkManager.Singleton;
-            if (N.IsServer)
-                Relay(message, N.LocalClientId);
+            NetworkManager network = NetworkManager.Singleton;
+            if (network.IsServer)
+                Relay(message, network.LocalClientId);
             else
                 Post(message, NetworkManager.ServerClientId);
         }
@@ -101,9 +101,9 @@ namespace StrangeModel
 
         private static void Relay(byte[] body, ulong except)
         {
-            NetworkManager N = NetworkManager.Singleton;
-            foreach (ulong c in new List<ulong>(N.ConnectedClientsIds))
-                if (c != except && c != N.LocalClientId)
+            NetworkManager network = NetworkManager.Singleton;
+            foreach (ulong c in new List<ulong>(network.ConnectedClientsIds))
+                if (c != except && c != network.LocalClientId)
                     Post(body, c);
         }
 
@@ -121,8 +121,8 @@ namespace StrangeModel
                 byte[] body = new byte[n];
                 reader.ReadBytesSafe(ref body, n);
 
-                NetworkManager N = NetworkManager.Singleton;
-                if (N != null && N.IsServer && sender != N.LocalClientId)
+                NetworkManager network = NetworkManager.Singleton;
+                if (network != null && network.IsServer && sender != network.LocalClientId)
                     Relay(body, sender);
 
                 Dispatch(body);
