@@ -64,8 +64,7 @@ namespace StrangeModel
             result.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
             result.SetFloat("_AlphaSrcBlend", (float)UnityEngine.Rendering.BlendMode.One);
             result.SetFloat("_AlphaDstBlend", (float)UnityEngine.Rendering.BlendMode.One);
-            // 3000 is the start of the transparent queue.
-            result.renderQueue = 3000;
+            result.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             return result;
         }
 
