@@ -19,8 +19,6 @@ namespace StrangeModel.Tests
             return Convert.ToHexString(m.ToArray());
         }
 
-        static void Vector(BinaryWriter w, float x, float y, float z) { w.Write(x); w.Write(y); w.Write(z); }
-
         [Fact]
         public void TheHostSendsItsSpellsToEveryClientAndRelaysAClientsToTheOthers()
         {
@@ -36,13 +34,13 @@ namespace StrangeModel.Tests
             Assert.DoesNotContain("sent to 1", sent);
             Assert.True(Magic.IsLevitating(World.Player(1)));
 
-            World.Run("receive 1 " + Message(6, 1, w => { Vector(w, 7f, 0f, 2f); w.Write(90f); }));
+            World.Run("receive 1 " + Message(6, 1, w => { StrangeNet.WriteVector(w, new Vector3(7f, 0f, 2f)); w.Write(90f); }));
             Assert.Equal(new Vector3(7f, 0f, 2f), World.Player(1).transform.position);
             Assert.True((World.Player(1).transform.forward - Vector3.right).magnitude < 0.001f);
 
-            World.Run("receive 1 " + Message(3, 1, w => { w.Write((byte)0); Vector(w, 3f, 1.25f, 3f); Vector(w, 1f, 0f, 0f); }));
+            World.Run("receive 1 " + Message(3, 1, w => { w.Write((byte)0); StrangeNet.WriteVector(w, new Vector3(3f, 1.25f, 3f)); StrangeNet.WriteVector(w, new Vector3(1f, 0f, 0f)); }));
             Assert.Equal(new Vector3(3f, 1.25f, 3f), World.Find("StrangePortal0").transform.position);
-            World.Run("receive 1 " + Message(1, 1, w => { Vector(w, 0f, 1f, 5f); Vector(w, 0f, 0f, 1f); w.Write((byte)2); w.Write(5); }));
+            World.Run("receive 1 " + Message(1, 1, w => { StrangeNet.WriteVector(w, new Vector3(0f, 1f, 5f)); StrangeNet.WriteVector(w, new Vector3(0f, 0f, 1f)); w.Write((byte)2); w.Write(5); }));
             Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<DaggerBolt>().Length);
         }
 
@@ -66,13 +64,13 @@ namespace StrangeModel.Tests
             World.Start();
             string sent = World.Run("net host 1", "suit Strange", "key F down", "wait 0.05", "key F up", "key X down", "wait 0.05", "key X up");
             BinaryReader daggers = Sent(sent, "01", 31);
-            Assert.Equal(new Vector3(0.28f, 1.38f, 0.55f), Read(daggers));
-            Read(daggers);
+            Assert.Equal(new Vector3(0.28f, 1.38f, 0.55f), StrangeNet.ReadVector(daggers));
+            StrangeNet.ReadVector(daggers);
             Assert.Equal(3, daggers.ReadByte());
             BinaryReader portal = Sent(sent, "03", 27);
             Assert.Equal(0, portal.ReadByte());
-            Assert.Equal(new Vector3(0f, 1.25f, 11.4f), Read(portal));
-            Assert.Equal(new Vector3(0f, 0f, -1f), Read(portal));
+            Assert.Equal(new Vector3(0f, 1.25f, 11.4f), StrangeNet.ReadVector(portal));
+            Assert.Equal(new Vector3(0f, 0f, -1f), StrangeNet.ReadVector(portal));
         }
 
         // The message of this kind sent to client 1, checked for its length and the local player's index.
@@ -82,8 +80,6 @@ namespace StrangeModel.Tests
             Assert.Equal(length, bytes.Length);
             return new BinaryReader(new MemoryStream(bytes, 2, length - 2));
         }
-
-        static Vector3 Read(BinaryReader r) { return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
 
         [Theory]
         [InlineData(1, false)]
@@ -112,7 +108,7 @@ namespace StrangeModel.Tests
             World.Run("suit Strange", "key V down", "wait 0.1", "key V up", "net host 1");
             Assert.Null(World.Find("StrangeLevitate"));
             Assert.False(Magic.LocalLevitating);
-            World.Run("receive 1 " + Message(3, 1, w => { w.Write((byte)0); Vector(w, 3f, 1.25f, 3f); Vector(w, 1f, 0f, 0f); }), "net off");
+            World.Run("receive 1 " + Message(3, 1, w => { w.Write((byte)0); StrangeNet.WriteVector(w, new Vector3(3f, 1.25f, 3f)); StrangeNet.WriteVector(w, new Vector3(1f, 0f, 0f)); }), "net off");
             Assert.Null(World.Find("StrangePortal0"));
         }
     }
